@@ -372,3 +372,13 @@ public abstract class ClaimMapLayer : MapLayer
         if (kind == ClaimKind.Nation && Active && claims != null) claims.Painter.OnMouseUp(args, map);
     }
 }
+
+public class NationClaimLayer(ICoreAPI api, IWorldMapManager maps) : ClaimMapLayer(api, maps, ClaimKind.Nation)
+{
+    public override string LayerGroupCode => "aegisnations";
+}
+
+public class TownClaimLayer(ICoreAPI api, IWorldMapManager maps) : ClaimMapLayer(api, maps, ClaimKind.Town)
+{
+    public override string LayerGroupCode => "aegistowns";
+}

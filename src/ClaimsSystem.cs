@@ -761,7 +761,7 @@ public class ClaimsSystem : ModSystem
         else if (group != null) lines.Add(Lang.Get("aegisclaims:summary-group", group.Name));
         else lines.Add(Lang.Get("aegisclaims:summary-no-town"));
         if (Overview.Spawn != null) lines.Add(Lang.Get("aegisclaims:next-spawn",
-            Overview.Spawn.Kind == SpawnKind.Native ? Lang.Get("aegisclaims:spawn-native")
+            Overview.Spawn.Kind == ClaimsSpawnKind.Native ? Lang.Get("aegisclaims:spawn-native")
             : Overview.Spawn.Name));
         return string.Join("\n", lines);
     }
@@ -814,7 +814,7 @@ public class ClaimsSystem : ModSystem
             case ClaimsUiView.Settlement:
                 Settlement = packet.Settlement;
                 break;
-            case ClaimsUiView.Candidates:
+            case ClaimsUiView.Candidates or ClaimsUiView.SettlementCandidates:
                 Candidates = packet.Candidates;
                 break;
         }

@@ -141,8 +141,7 @@ public class GuiDialogClaims : GuiDialog
         }
         // Creating a group lands on Groups, and starting a settlement lands on My Towns with the
         // new group selected.
-        if (result.Op is ClaimsUiOp.None or ClaimsUiOp.CreateGroup or
-            ClaimsUiOp.StartSettlement)
+        if (result.Op is ClaimsUiOp.CreateGroup or ClaimsUiOp.StartSettlement)
         {
             claims.UiTab = result.Op == ClaimsUiOp.CreateGroup ? TabGroups : tabMyTowns;
             selection = "g:" + result.GroupId;
@@ -284,7 +283,7 @@ public class GuiDialogClaims : GuiDialog
             "button-" + index).Enabled = buttons[index].Item3;
         var bootstrapButton = SingleComposer.GetButton("list-button");
         // The list-bottom button is only disabled while another action is pending.
-        if (bootstrapButton != null) bootstrapButton.Enabled = claims.PendingAction == ClaimsUiOp.None;
+        if (bootstrapButton != null) bootstrapButton.Enabled = claims.PendingAction == 0;
         composing = false;
     }
 
@@ -318,7 +317,7 @@ public class GuiDialogClaims : GuiDialog
         var permissions = overview.NationPermissions;
         // Every action button is disabled while any action awaits the server's answer, which
         // prevents double sends.
-        var free = claims.PendingAction == ClaimsUiOp.None;
+        var free = claims.PendingAction == 0;
         var items = new List<ConfigItem>();
         if (overview.NationId.Length == 0)
         {
@@ -671,7 +670,7 @@ public class GuiDialogClaims : GuiDialog
         var permissions = detail.Permissions;
         var manage = (permissions & SettlementPermissions.Manage) != 0;
         var lead = (permissions & SettlementPermissions.Lead) != 0;
-        var free = claims.PendingAction == ClaimsUiOp.None;
+        var free = claims.PendingAction == 0;
         buttons.Add((Api.Config.Lang.Get("aegisclaims:back"),
             () => { detailPage = 0; selectedMember = ""; compose(); return true; }, true));
         if (manage) buttons.Add((Api.Config.Lang.Get("aegisclaims:invite"),
@@ -803,7 +802,7 @@ public class GuiDialogClaims : GuiDialog
     {
         var town = detail.TownId.Length > 0;
         var permissions = detail.Permissions;
-        var free = claims.PendingAction == ClaimsUiOp.None;
+        var free = claims.PendingAction == 0;
         // The map button is added first, so it leads the row of buttons.
         if (detail.Bastion is not null) addMapButton(Api.Config.Lang.Get("aegisclaims:show-map"), detail.Bastion);
         if ((permissions & SettlementPermissions.Chat) != 0) buttons.Add(
@@ -1014,7 +1013,7 @@ public class GuiDialogClaims : GuiDialog
     {
         // Only one name form is open at a time. A new one replaces the previous.
         form?.TryClose();
-        var op = found ? ClaimsUiOp.CreateNation : ClaimsUiOp.Rename;
+        var op = found ? ClaimsUiOp.FoundNation : ClaimsUiOp.RenameNation;
         form = new GuiDialogClaimsForm(capi, claims, Api.Config.Lang.Get(
             found ? "aegisclaims:found-nation-title" : "aegisclaims:rename-nation-title"),
             found ? overview.SettlementName : overview.NationName,

@@ -44,7 +44,7 @@ public class ClaimsTutorial(ICoreClientAPI api, ClaimsSystem claims) : TutorialB
         List<TutorialStepBase> added = [
             TutorialStepBase.Press(capi, "open", claims.UseNations ? "aegisclaims:tutorial-open-nation" : "aegisclaims:tutorial-open", Code),
             action("settlements", "tutorial-settlements",
-                () => claims.IsShowingTab(UiTab.Settlements),
+                () => claims.IsShowingTab(GuiDialogClaims.TabTowns),
                 text(claims.UseNations ? "tutorial-scope-nation" : "tutorial-scope-server"),
                 rules.HideUndiscovered ? text("tutorial-hidden") : "")
         ];
@@ -54,7 +54,7 @@ public class ClaimsTutorial(ICoreClientAPI api, ClaimsSystem claims) : TutorialB
             added.Add(TutorialStepBase.Press(capi, "map",
                 world.GetBool("allowCoordinateHud", true) ? "aegisclaims:tutorial-map-coordinates" : "aegisclaims:tutorial-map",
                 "worldmapdialog"));
-        if (claims.AllowGroups) added.Add(action("groups", "tutorial-groups", () => claims.IsShowingTab(UiTab.Groups), rules.MaxGroups));
+        if (claims.AllowGroups) added.Add(action("groups", "tutorial-groups", () => claims.IsShowingTab(GuiDialogClaims.TabGroups), rules.MaxGroups));
         if (rules.CanSettle) addSettlementSteps(added, rules);
         // Never satisfied by its check; this step only finishes when skipped. With no tips the
         // text ends in an empty string.
