@@ -1,10 +1,8 @@
-// The game's part: a one-player world with the mod loaded. The player joins, presses L and the
-// screen shows the claims window.
-using AegisClaims;
-using Vintagestory;
+// The game's part: a one-player world with the mod and the claims server stand-in loaded. The
+// player joins, presses L and the screen shows the claims window.
 using Vintagestory.API.Client;
 
-using var game = new StandInGame(typeof(ClaimsSystem).Assembly);
+using var game = ExampleWorld.Start();
 game.Join();
 game.Tick();
 game.PressKey(GlKeys.L);

@@ -84,6 +84,7 @@ namespace Vintagestory
         private NetworkChannel register(string name) => Channels[name] = new NetworkChannel(game, side, name);
         IClientNetworkChannel IClientNetworkAPI.RegisterChannel(string channelName) => register(channelName);
         IServerNetworkChannel IServerNetworkAPI.RegisterChannel(string channelName) => register(channelName);
+        public IServerNetworkChannel GetChannel(string channelName) => Channels.GetValueOrDefault(channelName);
     }
 
     public class ServerApi : CoreApi, ICoreServerAPI

@@ -22,6 +22,7 @@ namespace Vintagestory.API.Server
     public interface IServerNetworkAPI
     {
         IServerNetworkChannel RegisterChannel(string channelName);
+        IServerNetworkChannel GetChannel(string channelName);
     }
 
     public interface IServerEventAPI
