@@ -58,9 +58,9 @@ public static class ExampleWorld
         server.Overview = new ClaimsOverview
         {
             NationId = "n1", NationName = "Aurora", NationColor = 0x3366cc, NationPopulation = 5, CapitalName = "Dawnhold",
-            CapitalPopulation = 3, TownCount = 2, NationChunks = 4, Capital = new() { X = 16, Z = 16 }, CapitalChunks = 2,
+            CapitalPopulation = 3, TownCount = 2, NationChunks = 4, NationAllowance = 8, Capital = new() { X = 16, Z = 16 }, CapitalChunks = 2,
             Here = new() { Kind = ClaimsHereKind.Capital, NationName = "Aurora", Name = "Dawnhold" },
-            Access = "member", NationPermissions = NationPermissions.Manage | NationPermissions.Describe,
+            Access = "denied", NationUnclaimBlocker = "capital-chunk", NationPermissions = NationPermissions.Manage | NationPermissions.Describe,
             Spawn = new() { Kind = ClaimsSpawnKind.Town, Name = "Dawnhold" },
             Towns = [new() { GroupId = 1, TownId = "t1", Name = "Dawnhold", Joined = true, Role = SettlementRole.Leader, Population = 3, Acreage = 1, Leader = "Player", Tier = "Hamlet" }],
             Groups = [new() { GroupId = 3, Name = "Wanderers", Role = SettlementRole.Leader, Population = 1 }],
@@ -73,7 +73,7 @@ public static class ExampleWorld
         server.Settlements =
         [
             new() { GroupId = 1, TownId = "t1", Name = "Dawnhold", Color = 0xcc9933, Founder = "Player", Leader = "Player", Population = 3,
-                Allowance = 6, Used = 2, Tier = "Hamlet", ViewerRole = SettlementRole.Leader, Bastion = new() { X = 16, Z = 16 },
+                Allowance = 6, Used = 2, Tier = "Hamlet", ClaimBlocker = "no-allowance", ViewerRole = SettlementRole.Leader, Bastion = new() { X = 16, Z = 16 },
                 Permissions = SettlementPermissions.Manage | SettlementPermissions.Lead | SettlementPermissions.Leave,
                 Members = [new() { Uid = "player-uid", Name = "Player", Role = SettlementRole.Leader, Online = true, Eligible = true },
                     new() { Uid = "ada", Name = "Ada", Role = SettlementRole.Member, Eligible = true }] },

@@ -4,7 +4,7 @@ using Vintagestory.API.Client;
 
 using var game = ExampleWorld.Start();
 game.Join();
-game.Tick();
+game.Tick(250);
 game.PressKey(GlKeys.L);
 game.Tick();
 Console.WriteLine(game.Screen());
