@@ -34,7 +34,7 @@ public class StartTests
         Assert.True(game.Client.LinkProtocols.ContainsKey(ClaimsTutorial.LinkProtocol));
         Assert.False(game.Chat(" /ClaimsUI "));
         game.Join();
-        Assert.Contains(game.CharacterDialog.Tabs, tab => tab.Name == "aegisclaims:title");
+        Assert.Contains(game.CharacterDialog.Tabs, tab => tab.Name == "Claims");
         Assert.NotEqual(0, claims.WhiteTextureId);
         Assert.NotEmpty(HarmonyLib.Harmony.GetPatchInfo(typeof(Block).GetMethod("OnGettingBroken")).Postfixes);
         Assert.NotEmpty(HarmonyLib.Harmony.GetPatchInfo(typeof(Vintagestory.Client.NoObf.HudElementCoordinates).GetMethod("Every250ms")).Transpilers);
