@@ -127,17 +127,15 @@ namespace Vintagestory
     }
 
     /// The game's character dialog, with a tab of its own before the ones mods add.
-    public class GuiDialogCharacter(ICoreClientAPI capi) : GuiDialogCharacterBase(capi)
+    public class GuiDialogCharacter : GuiDialogCharacterBase
     {
         private const int gameTabs = 1;
         public int CurrentTab;
         public override string ToggleKeyCombinationCode => "characterdialog";
 
-        public override void OnGuiOpened()
-        {
-            if (Tabs.Count == 0) Tabs.Add(new() { Name = "Character", DataInt = 0 });
-            compose();
-        }
+        public GuiDialogCharacter(ICoreClientAPI capi) : base(capi) => Tabs.Add(new() { Name = "Character", DataInt = 0 });
+
+        public override void OnGuiOpened() => compose();
 
         public void ClickTab(int tab)
         {
@@ -173,6 +171,10 @@ namespace Vintagestory
         public readonly GuiDialogCharacter CharacterDialog;
         /// How many ticks the last BreakBlock took.
         public int BreakTicks;
+        /// Every packet sent, by either side, in order.
+        public readonly List<object> Sent = [];
+        /// While set, packets wait in the queue, as over a slow network.
+        public bool Paused;
         private readonly Queue<(EnumAppSide To, string Channel, int Index, byte[] Data)> packets = new();
         private bool left;
 
@@ -205,7 +207,11 @@ namespace Vintagestory
         public NetworkChannel Channel(EnumAppSide side, string name) =>
             (side == EnumAppSide.Server ? Server.Network : Client.Network).Channels.GetValueOrDefault(name);
 
-        public void Post(EnumAppSide to, string channel, int index, byte[] data) => packets.Enqueue((to, channel, index, data));
+        public void Post(EnumAppSide to, string channel, int index, byte[] data, object packet)
+        {
+            Sent.Add(packet);
+            packets.Enqueue((to, channel, index, data));
+        }
 
         /// Registers a block on both sides under the same id.
         public int RegisterBlock(string code, Func<Block> create, int replaceable = 0)
@@ -233,7 +239,7 @@ namespace Vintagestory
         /// Hands every queued packet to the other side's handler, until none is left.
         public void Deliver()
         {
-            while (packets.TryDequeue(out var packet))
+            while (!Paused && packets.TryDequeue(out var packet))
                 Channel(packet.To, packet.Channel)?.Receive(packet.Index, packet.Data, ServerPlayer);
         }
 

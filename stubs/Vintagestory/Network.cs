@@ -89,7 +89,7 @@ namespace Vintagestory
             if (index < 0) throw new InvalidOperationException($"{typeof(T).Name} is not registered on channel {name}");
             using var stream = new MemoryStream();
             Serializer.Serialize(stream, message);
-            game.Post(side == EnumAppSide.Client ? EnumAppSide.Server : EnumAppSide.Client, name, index, stream.ToArray());
+            game.Post(side == EnumAppSide.Client ? EnumAppSide.Server : EnumAppSide.Client, name, index, stream.ToArray(), message);
         }
 
         public void SendPacket<T>(T message) => send(message);
