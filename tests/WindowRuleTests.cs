@@ -1,4 +1,3 @@
-using AegisClaims.Server;
 using Vintagestory;
 using Vintagestory.API.Client;
 using Xunit;
@@ -8,31 +7,19 @@ namespace AegisClaims.Tests;
 /// The rules the claims window rests on.
 public class WindowRuleTests
 {
-    private static StandInGame open(Action<ClaimsServer> seed = null)
-    {
-        var game = ExampleWorld.Start();
-        var server = game.Server.Loader.GetModSystem<ClaimsServer>();
-        seed?.Invoke(server);
-        game.Join();
-        game.PressKey(GlKeys.L);
-        return game;
-    }
-
-    private static List<ClaimsUiAction> actions(StandInGame game) => game.Server.Loader.GetModSystem<ClaimsServer>().Actions;
-
     [Fact]
     public void TabsAreShownAsNationsGroupsAndThePlayersGroupsSay()
     {
-        using var noNations = open(server => { server.Catalog.UseNations = false; server.Catalog.AllowGroups = false; });
+        using var noNations = TestWorld.Open(server => { server.Catalog.UseNations = false; server.Catalog.AllowGroups = false; });
         Assert.Contains("Towns Groups *My Towns*", noNations.Screen());
-        using var noGroups = open(server => { server.Catalog.AllowGroups = false; server.Overview.Groups[0].Prepared = true; });
+        using var noGroups = TestWorld.Open(server => { server.Catalog.AllowGroups = false; server.Overview.Groups[0].Prepared = true; });
         Assert.Contains("*Nation* Towns My Towns", noGroups.Screen());
     }
 
     [Fact]
     public void BlockersAreListedWithTheirReasonAndDisableTheirButtons()
     {
-        using var game = open();
+        using var game = TestWorld.Open();
         var nation = game.Screen();
         Assert.Contains("Release this chunk: the capital's chunks stay with the nation", nation);
         Assert.Contains("[Release this chunk] (disabled)", nation);
@@ -48,7 +35,7 @@ public class WindowRuleTests
     [Fact]
     public void ButtonsFollowThePermissionsAndAPendingActionDisablesThemUntilItsResult()
     {
-        using var game = open();
+        using var game = TestWorld.Open();
         game.ClickTab("Towns");
         game.ClickRow("Riverford");
         Assert.DoesNotContain("[Rename]", game.Screen());
@@ -56,21 +43,21 @@ public class WindowRuleTests
         game.ClickRow("Dawnhold");
         game.Click("Leave");
         game.Click("No");
-        Assert.Empty(actions(game));
+        Assert.Empty(game.Actions());
         game.Paused = true;
         game.Click("Set spawn");
         Assert.Contains("[Rename] (disabled)", game.Screen());
         game.Click("Set spawn");
         game.Paused = false;
         game.Deliver();
-        Assert.Equal(ClaimsUiOp.SetSpawn, Assert.Single(actions(game)).Op);
+        Assert.Equal(ClaimsUiOp.SetSpawn, Assert.Single(game.Actions()).Op);
         Assert.Contains("[Rename]\n", game.Screen());
     }
 
     [Fact]
     public void TheMemberButtonsFollowTheChosenMembersRole()
     {
-        using var game = open();
+        using var game = TestWorld.Open();
         game.ClickTab("My Towns");
         game.ClickRow("Dawnhold");
         game.Click("Members (2)");
@@ -83,14 +70,14 @@ public class WindowRuleTests
         game.Click("Make leader");
         Assert.Contains("Make Ada leader of Dawnhold? You become a Citizen.", game.Screen());
         game.Click("Yes");
-        var action = actions(game).Last();
+        var action = game.Actions().Last();
         Assert.Equal((ClaimsUiOp.Transfer, 1, "t1", "ada"), (action.Op, action.GroupId, action.TownId, action.PlayerUid));
     }
 
     [Fact]
     public void ButtonRowsWrapWithinTheirPanel()
     {
-        using var game = open();
+        using var game = TestWorld.Open();
         var buttons = game.Top.SingleComposer.Elements.OfType<GuiElementTextButton>()
             .Where(button => button.Text != "Close").Select(button => button.Bounds).ToList();
         Assert.All(buttons, bounds => Assert.True(bounds.fixedX + bounds.fixedWidth <= 860));
@@ -118,7 +105,7 @@ public class WindowRuleTests
     [Fact]
     public void TheDirectorySearchAndTheStaffSelectorAskTheServerAgain()
     {
-        using var game = open(server => server.Catalog.CanPaint = true);
+        using var game = TestWorld.Open(server => server.Catalog.CanPaint = true);
         game.ClickTab("Towns");
         game.Type("search", "RIVER");
         Assert.DoesNotContain("- Dawnhold", game.Screen());

@@ -1,4 +1,3 @@
-using AegisClaims.Server;
 using Vintagestory;
 using Vintagestory.API.Client;
 using Xunit;
@@ -8,20 +7,10 @@ namespace AegisClaims.Tests;
 /// The claims window, its forms, the character tab and show-on-map, played from the player's input.
 public class WindowTests
 {
-    private static StandInGame start(Action<ClaimsServer> seed = null)
-    {
-        var game = ExampleWorld.Start();
-        seed?.Invoke(game.Server.Loader.GetModSystem<ClaimsServer>());
-        game.Join();
-        return game;
-    }
-
-    private static List<ClaimsUiAction> actions(StandInGame game) => game.Server.Loader.GetModSystem<ClaimsServer>().Actions;
-
     [Fact]
     public void LShowsTheSeededNationAndClosesTheWindowAgain()
     {
-        using var game = start();
+        using var game = TestWorld.Start();
         game.PressKey(GlKeys.L);
         var screen = game.Screen();
         Assert.Contains("*Nation* Towns Groups My Towns", screen);
@@ -37,7 +26,7 @@ public class WindowTests
     [Fact]
     public void FoundingATownFromAGroupLandsOnMyTownsWithTheNewTownSelected()
     {
-        using var game = start();
+        using var game = TestWorld.Start();
         game.PressKey(GlKeys.L);
         game.ClickTab("Groups");
         game.ClickRow("Wanderers");
@@ -46,7 +35,7 @@ public class WindowTests
         game.Type("name", " Newtown ");
         game.PickColor(2);
         game.Click("Found");
-        var found = actions(game).Last();
+        var found = game.Actions().Last();
         Assert.Equal((ClaimsUiOp.FoundTown, 3, "Newtown", 0xffee00), (found.Op, found.GroupId, found.Name, found.Color));
         Assert.IsType<GuiDialogClaims>(game.Top);
         var screen = game.Screen();
@@ -58,27 +47,27 @@ public class WindowTests
     [Fact]
     public void TheNameFormShowsAnErrorAndTakesTheNewLocationFromAMovedAnswer()
     {
-        using var game = start(server => server.Errors[ClaimsUiOp.FoundTown] = "moved");
+        using var game = TestWorld.Start(server => server.Errors[ClaimsUiOp.FoundTown] = "moved");
         game.PressKey(GlKeys.L);
         game.ClickTab("Groups");
         game.ClickRow("Wanderers");
         game.Click("Found town");
-        game.Server.Loader.GetModSystem<ClaimsServer>().Overview.Here = new() { Kind = ClaimsHereKind.Wilderness };
+        game.ClaimsServer().Overview.Here = new() { Kind = ClaimsHereKind.Wilderness };
         game.Click("Found");
         Assert.Contains("You moved: check the new place and save again.", game.Screen());
         game.Click("Found");
-        Assert.Equal(ClaimsHereKind.Wilderness, actions(game).Last().Here.Kind);
+        Assert.Equal(ClaimsHereKind.Wilderness, game.Actions().Last().Here.Kind);
     }
 
     [Fact]
     public void TheDescriptionFormSendsOneLine()
     {
-        using var game = start();
+        using var game = TestWorld.Start();
         game.PressKey(GlKeys.L);
         game.Click("Edit description");
         game.Type("description", "Hi \n\n there ");
         game.Click("Save");
-        var action = actions(game).Last();
+        var action = game.Actions().Last();
         Assert.Equal((ClaimsUiOp.SetNationDescription, "n1", "Hi there"), (action.Op, action.NationId, action.Name));
         Assert.IsType<GuiDialogClaims>(game.Top);
     }
@@ -86,7 +75,7 @@ public class WindowTests
     [Fact]
     public void InvitingAPlayerSendsInviteWithTheGroupAndThePlayerAndShowsTheStatus()
     {
-        using var game = start();
+        using var game = TestWorld.Start();
         game.PressKey(GlKeys.L);
         game.ClickTab("My Towns");
         game.ClickRow("Dawnhold");
@@ -95,7 +84,7 @@ public class WindowTests
         game.Type("search", "br");
         Assert.DoesNotContain("Cora", game.Screen());
         game.ClickRow("Bram");
-        var invite = actions(game).Last();
+        var invite = game.Actions().Last();
         Assert.Equal((ClaimsUiOp.Invite, 1, "bram"), (invite.Op, invite.GroupId, invite.PlayerUid));
         Assert.Contains("Invitation sent.", game.Top.Print());
     }
@@ -103,7 +92,7 @@ public class WindowTests
     [Fact]
     public void TheCharacterTabSumsUpAndItsButtonOpensTheWindow()
     {
-        using var game = start();
+        using var game = TestWorld.Start();
         game.CharacterDialog.TryOpen();
         game.ClickTab("Claims");
         Assert.Contains("Nation: Aurora\nTown: Dawnhold\nNext spawn: Dawnhold", game.Screen());
@@ -117,13 +106,13 @@ public class WindowTests
     [Fact]
     public void TheCapitalButtonCentresTheMapOrNamesTheOtherDimension()
     {
-        using var game = start(server => server.Overview.Capital = new() { X = 400, Z = -96 });
+        using var game = TestWorld.Start(server => server.Overview.Capital = new() { X = 400, Z = -96 });
         game.PressKey(GlKeys.L);
         game.Click("Show capital");
         Assert.True(game.Maps.IsOpened);
         Assert.Equal((400, -96), (game.Map.CenterX, game.Map.CenterZ));
 
-        using var elsewhere = start(server => server.Overview.Capital.Dimension = 2);
+        using var elsewhere = TestWorld.Start(server => server.Overview.Capital.Dimension = 2);
         elsewhere.PressKey(GlKeys.L);
         Assert.Contains("[In dimension 2] (disabled)", elsewhere.Screen());
     }
