@@ -48,7 +48,7 @@ public static class ExampleWorld
         [
             new() { Kind = ClaimKind.Town, Id = "t1", X1 = 0, X2 = 1, Z = 0, Z2 = 0 },
             new() { Kind = ClaimKind.Town, Id = "t2", X1 = 1, X2 = 1, Z = 1, Z2 = 1 },
-            new() { Kind = ClaimKind.Nation, Id = "n1", X1 = 0, X2 = 2, Z = 0, Z2 = 1, CurveLeft = 1, CurveMiddle = 0.5f, CurveRight = 1 },
+            new() { Kind = ClaimKind.Nation, Id = "n1", X1 = -2, X2 = 4, Z = 0, Z2 = 1, CurveLeft = 1, CurveMiddle = 0.5f, CurveRight = 1 },
         ];
         server.Location = new ClaimsLocationPacket
         {

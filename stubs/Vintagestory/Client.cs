@@ -48,13 +48,14 @@ namespace Vintagestory.API.Client
 
         public void UnregisterGameTickListener(long listenerId) => listeners.Remove(listenerId);
 
-        /// Runs each listener whose interval has passed.
+        /// Runs each listener whose interval has passed. Listeners keep their cadence, so one that
+        /// runs late in a frame runs again sooner.
         public void Tick(long now)
         {
             foreach (var (id, (onTick, interval, last)) in listeners.ToList())
             {
                 if (now - last < interval || !listeners.ContainsKey(id)) continue;
-                listeners[id] = (onTick, interval, now);
+                listeners[id] = (onTick, interval, now - (now - last) % interval);
                 onTick((now - last) / 1000f);
             }
         }
