@@ -338,7 +338,7 @@ namespace Vintagestory
             var selection = new BlockSelection { Position = pos };
             var remaining = block.Resistance;
             for (BreakTicks = 0; remaining > 0 && BreakTicks < 10000; BreakTicks++)
-                remaining = block.OnGettingBroken(ClientPlayer, selection, remaining, 0.1f);
+                remaining = block.OnGettingBroken(ClientPlayer, selection, remaining, 0.125f);
             block.OnBlockBroken(Client.GameWorld, pos, ClientPlayer);
             Server.GameWorld.GetBlock(pos).OnBlockBroken(Server.GameWorld, pos, ServerPlayer);
             Deliver();
