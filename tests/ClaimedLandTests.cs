@@ -66,6 +66,9 @@ public class ClaimedLandTests
         Assert.Equal(wall, game.BlockMap[here]);
         game.BreakBlock(here, out _);
         Assert.False(game.BlockMap.ContainsKey(here));
+        game.PlaceBlock(here, wall, out _);
+        game.BreakBlock(here, out _);
+        Assert.Equal("Claim health: 2/3", game.BlockInfo(here).Trim());
     }
 
     [Fact]
