@@ -125,11 +125,17 @@ namespace Vintagestory.API.Client
         public bool Handled { get; set; }
     }
 
-    public class LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) : IDisposable
+    public class LoadedTexture : IDisposable
     {
-        public int TextureId = textureId;
-        public int Width = width;
-        public int Height = height;
+        public int TextureId, Width, Height;
+
+        public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height)
+        {
+            TextureId = textureId;
+            Width = width;
+            Height = height;
+        }
+
         public void Dispose() => TextureId = 0;
     }
 

@@ -35,7 +35,6 @@ namespace Vintagestory.API.Common
     public interface IModLoader
     {
         T GetModSystem<T>(bool withInheritance = true) where T : ModSystem;
-        IReadOnlyList<ModSystem> Systems { get; }
     }
 
     public interface ICoreAPI
@@ -280,7 +279,7 @@ namespace Vintagestory.API.MathTools
 
     public class Cuboidd
     {
-        public double X1, Y1, Z1, X2, Y2, Z2;
+        public double X1, Z1, X2, Z2;
         public double Width => X2 - X1;
         public double Length => Z2 - Z1;
     }
@@ -382,8 +381,6 @@ namespace Vintagestory.API.Config
                     texts[key.Contains(':') ? key : System.IO.Path.GetFileName(domain) + ":" + key] = (string)value;
             }
         }
-
-        public static bool HasTranslation(string key) => texts.ContainsKey(key.Contains(':') ? key : "game:" + key);
 
         public static string Get(string key, params object[] args) =>
             texts.TryGetValue(key.Contains(':') ? key : "game:" + key, out var text) ? args.Length == 0 ? text : string.Format(text, args) : key;

@@ -32,7 +32,6 @@ namespace Vintagestory
     public class ModLoader : IModLoader
     {
         public List<ModSystem> Loaded = [];
-        public IReadOnlyList<ModSystem> Systems => Loaded;
         public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem =>
             Loaded.OfType<T>().FirstOrDefault(system => withInheritance || system.GetType() == typeof(T));
     }

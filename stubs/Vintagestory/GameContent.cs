@@ -138,7 +138,6 @@ namespace Vintagestory.GameContent
 
     public interface ITutorial
     {
-        bool Complete { get; }
         void Init();
         void Load();
         bool CheckPlayerInventory();
@@ -153,7 +152,6 @@ namespace Vintagestory.GameContent
         protected string pageCode = pageCode;
         protected List<TutorialStepBase> steps = [];
         public IReadOnlyList<TutorialStepBase> Steps => steps;
-        public bool Complete => steps.All(step => step.Complete);
         private Dictionary<string, JObject> saved => capi.ModLoader.GetModSystem<ModSystemTutorial>().Saved;
 
         protected abstract void initTutorialSteps();

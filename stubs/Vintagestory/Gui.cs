@@ -332,7 +332,6 @@ namespace Vintagestory.API.Client
         public readonly List<GuiElement> Elements = [];
         private readonly Dictionary<string, GuiElement> keyed = [];
         private readonly Stack<ElementBounds> parents = new([bounds]);
-        private Action onTitleClose;
 
         private GuiComposer add(GuiElement element, string key = null)
         {
@@ -349,12 +348,8 @@ namespace Vintagestory.API.Client
         public GuiComposer AddDialogTitleBar(string text, Action onClose = null)
         {
             Title = text;
-            onTitleClose = onClose;
             return this;
         }
-
-        /// The title bar's close button.
-        public void CloseTitleBar() => onTitleClose?.Invoke();
 
         public GuiComposer BeginChildElements(ElementBounds bounds)
         {
@@ -422,7 +417,6 @@ namespace Vintagestory.API.Client
         public GuiElementHorizontalTabs GetHorizontalTabs(string key) => GetElement(key) as GuiElementHorizontalTabs;
         public GuiElementConfigList GetConfigList(string key) => GetElement(key) as GuiElementConfigList;
         public GuiElementCellList<T> GetCellList<T>(string key) => GetElement(key) as GuiElementCellList<T>;
-        public GuiElementDropDown GetDropDown(string key) => GetElement(key) as GuiElementDropDown;
 
         public void ColorListPickerSetValue(string key, int index)
         {
@@ -457,7 +451,6 @@ namespace Vintagestory.API.Client
             set => composers[key] = value;
         }
 
-        public void Remove(string key) => composers.Remove(key);
         public IEnumerator<KeyValuePair<string, GuiComposer>> GetEnumerator() => composers.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
