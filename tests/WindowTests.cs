@@ -45,6 +45,26 @@ public class WindowTests
     }
 
     [Fact]
+    public void ANewGroupLandsOnGroupsAndANewSettlementOnMyTownsWithItSelected()
+    {
+        using var game = TestWorld.Start(server => { server.Overview.Towns.Clear(); server.Overview.Groups.Clear(); });
+        game.PressKey(GlKeys.L);
+        game.ClickTab("Groups");
+        game.Click("New group");
+        game.Type("name", "Band");
+        game.Click("Create");
+        Assert.Contains("*Groups*", game.Screen());
+        Assert.Contains("> Band", game.Screen());
+        game.ClickTab("My Towns");
+        game.Click("Start a settlement");
+        game.Type("name", "Camp");
+        game.Click("Start");
+        Assert.Contains("*My Towns*", game.Screen());
+        Assert.Contains("> Camp", game.Screen());
+        Assert.Equal([ClaimsUiOp.CreateGroup, ClaimsUiOp.StartSettlement], game.Actions().Select(action => action.Op));
+    }
+
+    [Fact]
     public void TheNameFormShowsAnErrorAndTakesTheNewLocationFromAMovedAnswer()
     {
         using var game = TestWorld.Start(server => server.Errors[ClaimsUiOp.FoundTown] = "moved");
