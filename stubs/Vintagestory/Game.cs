@@ -397,13 +397,9 @@ namespace Vintagestory
         /// Clicks the list row with that title.
         public void ClickRow(string title, GuiDialog dialog = null)
         {
-            var list = elements<GuiElement>(dialog).First(element => rowTitles(element).Contains(title));
-            act(() => list.GetType().GetMethod("Click").Invoke(list, [rowTitles(list).IndexOf(title)]));
+            var list = elements<GuiElementCellListBase>(dialog).First(element => element.IndexOf(title) >= 0);
+            act(() => list.Click(list.IndexOf(title)));
         }
-
-        private static List<string> rowTitles(GuiElement element) =>
-            element.GetType().GetField("Cells")?.GetValue(element) is List<IGuiElementCell> cells
-                ? [.. cells.OfType<GuiElementMainMenuCell>().Select(cell => cell.Cell.Title)] : [];
 
         /// What the screen shows: each open dialog, the HUD and the latest in-game error.
         public string Screen() =>

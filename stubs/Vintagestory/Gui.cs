@@ -292,11 +292,14 @@ namespace Vintagestory.API.Client
         public Action<int> OnMouseDownOnCellLeft, OnMouseDownOnCellRight;
     }
 
-    public class GuiElementCellList<T>(ICoreClientAPI capi, ElementBounds bounds, OnRequireCell<T> createCell, IEnumerable<T> cells)
+    /// A cell list's rows, whatever its entry type.
+    public class GuiElementCellListBase(ICoreClientAPI capi, ElementBounds bounds, List<IGuiElementCell> cells)
         : GuiElement(capi, bounds)
     {
-        public readonly List<IGuiElementCell> Cells = cells.Select((cell, index) =>
-            createCell(cell, ElementBounds.Fixed(0, index * 70, bounds.fixedWidth, 64).WithParent(bounds))).ToList();
+        public readonly List<IGuiElementCell> Cells = cells;
+
+        /// The index of the row with that title, or -1.
+        public int IndexOf(string title) => Cells.FindIndex(cell => cell is GuiElementMainMenuCell row && row.Cell.Title == title);
 
         /// Clicks the row as the mouse does, on its left part.
         public void Click(int index)
@@ -309,6 +312,10 @@ namespace Vintagestory.API.Client
             (string.IsNullOrEmpty(cell.Cell.RightTopText) ? "" : $" ({cell.Cell.RightTopText})") +
             (string.IsNullOrEmpty(cell.Cell.DetailText) ? "" : $" | {cell.Cell.DetailText}")));
     }
+
+    public class GuiElementCellList<T>(ICoreClientAPI capi, ElementBounds bounds, OnRequireCell<T> createCell, IEnumerable<T> cells)
+        : GuiElementCellListBase(capi, bounds, [.. cells.Select((cell, index) =>
+            createCell(cell, ElementBounds.Fixed(0, index * 70, bounds.fixedWidth, 64).WithParent(bounds)))]);
 
     public delegate void DrawDelegateWithBounds(Context ctx, ImageSurface surface, ElementBounds currentBounds);
 
