@@ -85,8 +85,9 @@ public class ClaimsServer : ModSystem
         var steps = Math.Max(Math.Abs(request.X2 - request.X1), Math.Abs(request.Z2 - request.Z1));
         for (var step = 0; step <= steps; step++)
         {
-            var x = request.X1 + (int)Math.Round((request.X2 - request.X1) * (steps == 0 ? 0 : step / (double)steps));
-            var z = request.Z1 + (int)Math.Round((request.Z2 - request.Z1) * (steps == 0 ? 0 : step / (double)steps));
+            var along = steps == 0 ? 0 : step / (double)steps;
+            var x = request.X1 + (int)Math.Round((request.X2 - request.X1) * along);
+            var z = request.Z1 + (int)Math.Round((request.Z2 - request.Z1) * along);
             for (var dx = -request.Radius; dx <= request.Radius; dx++)
                 for (var dz = -request.Radius; dz <= request.Radius; dz++)
                 {
@@ -104,7 +105,7 @@ public class ClaimsServer : ModSystem
     /// Paints or erases one cell; a cell that another territory of that kind holds stays unless Replace.
     private static bool paint(ClaimCell cell, ClaimPaintRequest request, TerritoryInfo territory)
     {
-        var held = request.Kind switch { ClaimKind.Nation => cell.NationId, ClaimKind.Town => cell.TownId, _ => cell.NationId };
+        var held = request.Kind == ClaimKind.Town ? cell.TownId : cell.NationId;
         if (request.Kind == ClaimKind.Capital)
         {
             if (held != territory.Id || cell.IsCapital == !request.Erase) return false;
