@@ -23,14 +23,19 @@ public class WindowTests
         Assert.IsType<GuiDialogClaims>(game.Top);
     }
 
-    [Fact]
-    public void FoundingATownFromAGroupLandsOnMyTownsWithTheNewTownSelected()
+    /// Opens the found-town form from the Wanderers group's detail page.
+    private static void openFoundForm(StandInGame game)
     {
-        using var game = TestWorld.Start();
-        game.PressKey(GlKeys.L);
         game.ClickTab("Groups");
         game.ClickRow("Wanderers");
         game.Click("Found town");
+    }
+
+    [Fact]
+    public void FoundingATownFromAGroupLandsOnMyTownsWithTheNewTownSelected()
+    {
+        using var game = TestWorld.Open();
+        openFoundForm(game);
         Assert.Contains("# Found a town", game.Screen());
         game.Type("name", " Newtown ");
         game.PickColor(2);
@@ -47,8 +52,7 @@ public class WindowTests
     [Fact]
     public void ANewGroupLandsOnGroupsAndANewSettlementOnMyTownsWithItSelected()
     {
-        using var game = TestWorld.Start(server => { server.Overview.Towns.Clear(); server.Overview.Groups.Clear(); });
-        game.PressKey(GlKeys.L);
+        using var game = TestWorld.Open(server => { server.Overview.Towns.Clear(); server.Overview.Groups.Clear(); });
         game.ClickTab("Groups");
         game.Click("New group");
         game.Type("name", "Band");
@@ -67,11 +71,8 @@ public class WindowTests
     [Fact]
     public void TheNameFormShowsAnErrorAndTakesTheNewLocationFromAMovedAnswer()
     {
-        using var game = TestWorld.Start(server => server.Errors[ClaimsUiOp.FoundTown] = "moved");
-        game.PressKey(GlKeys.L);
-        game.ClickTab("Groups");
-        game.ClickRow("Wanderers");
-        game.Click("Found town");
+        using var game = TestWorld.Open(server => server.Errors[ClaimsUiOp.FoundTown] = "moved");
+        openFoundForm(game);
         game.ClaimsServer().Overview.Here = new() { Kind = ClaimsHereKind.Wilderness };
         game.Click("Found");
         Assert.Contains("You moved: check the new place and save again.", game.Screen());
@@ -82,8 +83,7 @@ public class WindowTests
     [Fact]
     public void TheDescriptionFormSendsOneLine()
     {
-        using var game = TestWorld.Start();
-        game.PressKey(GlKeys.L);
+        using var game = TestWorld.Open();
         game.Click("Edit description");
         game.Type("description", "Hi \n\n there ");
         game.Click("Save");
@@ -95,8 +95,7 @@ public class WindowTests
     [Fact]
     public void InvitingAPlayerSendsInviteWithTheGroupAndThePlayerAndShowsTheStatus()
     {
-        using var game = TestWorld.Start();
-        game.PressKey(GlKeys.L);
+        using var game = TestWorld.Open();
         game.ClickTab("My Towns");
         game.ClickRow("Dawnhold");
         game.Click("Members (2)");
@@ -126,14 +125,12 @@ public class WindowTests
     [Fact]
     public void TheCapitalButtonCentresTheMapOrNamesTheOtherDimension()
     {
-        using var game = TestWorld.Start(server => server.Overview.Capital = new() { X = 400, Z = -96 });
-        game.PressKey(GlKeys.L);
+        using var game = TestWorld.Open(server => server.Overview.Capital = new() { X = 400, Z = -96 });
         game.Click("Show capital");
         Assert.True(game.Maps.IsOpened);
         Assert.Equal((400, -96), (game.Map.CenterX, game.Map.CenterZ));
 
-        using var elsewhere = TestWorld.Start(server => server.Overview.Capital.Dimension = 2);
-        elsewhere.PressKey(GlKeys.L);
+        using var elsewhere = TestWorld.Open(server => server.Overview.Capital.Dimension = 2);
         Assert.Contains("[In dimension 2] (disabled)", elsewhere.Screen());
     }
 }
