@@ -395,6 +395,8 @@ public class ClaimsSystem : ModSystem
         foreach (var (id, maximum) in blocks)
         {
             var block = world.GetBlock(id);
+            // Records the arrays that a later call or clear() puts back.
+            healthBehaviors[block] = (block.BlockBehaviors, block.CollectibleBehaviors);
             var health = block.GetBehavior<BlockBehaviorClaimHealth>();
             if (health != null)
             {
@@ -414,8 +416,6 @@ public class ClaimsSystem : ModSystem
                 }
             }
 
-            // Records the arrays that a later call or clear() puts back.
-            healthBehaviors[block] = (block.BlockBehaviors, block.CollectibleBehaviors);
             var reinforced = block.GetBehavior<BlockBehaviorReinforcable>() != null;
             block.BlockBehaviors = block.BlockBehaviors
                 .Where(behavior => behavior is not BlockBehaviorReinforcable

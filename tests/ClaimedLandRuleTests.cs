@@ -123,6 +123,8 @@ public class ClaimedLandRuleTests
         game.Deliver();
         Assert.Empty(wall.BlockBehaviors);
         Assert.Empty(wall.CollectibleBehaviors);
+        Assert.IsType<BlockBehaviorClaimHealth>(Assert.Single(blocks[gate].BlockBehaviors));
+        Assert.Same(blocks[gate].BlockBehaviors[0], Assert.Single(blocks[gate].CollectibleBehaviors));
         Assert.IsType<BlockBehaviorClaimHealth>(torch.BlockBehaviors[0]);
         Assert.Same(torch.BlockBehaviors[^1], torch.CollectibleBehaviors[^1]);
 
