@@ -1,5 +1,3 @@
-using Api = Vintagestory.API;
-
 namespace AegisClaims;
 
 using System;
@@ -9,7 +7,6 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
-using Cairo = Cairo;
 
 // the polity view: projects the server's overview snapshot into tabs, requests detail
 // views on demand and sends back the named operation
@@ -196,10 +193,10 @@ public class GuiDialogClaims : GuiDialog
             .WithFixedPadding(dialogPadding);
 
         var tabs = new[] {
-            new GuiTab { Name = Api.Config.Lang.Get("aegisclaims:tab-nation"), DataInt = tabNation },
-            new GuiTab { Name = Api.Config.Lang.Get("aegisclaims:tab-towns"), DataInt = TabTowns },
-            new GuiTab { Name = Api.Config.Lang.Get("aegisclaims:tab-groups"), DataInt = TabGroups },
-            new GuiTab { Name = Api.Config.Lang.Get("aegisclaims:tab-mytowns"), DataInt = tabMyTowns },
+            new GuiTab { Name = Lang.Get("aegisclaims:tab-nation"), DataInt = tabNation },
+            new GuiTab { Name = Lang.Get("aegisclaims:tab-towns"), DataInt = TabTowns },
+            new GuiTab { Name = Lang.Get("aegisclaims:tab-groups"), DataInt = TabGroups },
+            new GuiTab { Name = Lang.Get("aegisclaims:tab-mytowns"), DataInt = tabMyTowns },
         }.Where(entry => isShown(entry.DataInt)).ToArray();
         var labelFont = CairoFont.WhiteSmallText().WithWeight(Cairo.FontWeight.Bold);
         var composer = capi.Gui
@@ -207,7 +204,7 @@ public class GuiDialogClaims : GuiDialog
                 .WithAlignment(EnumDialogArea.CenterMiddle))
             .AddShadedDialogBG(content, true)
             .AddDialogTitleBar(
-                Api.Config.Lang.Get("aegisclaims:title"),
+                Lang.Get("aegisclaims:title"),
                 () => TryClose())
             .BeginChildElements(content)
             .AddHorizontalTabs(tabs,
@@ -234,8 +231,8 @@ public class GuiDialogClaims : GuiDialog
             // The first entry, with an empty key, switches nation staff mode off.
             var keys = new List<string> { "" };
             keys.AddRange(territories.Select(entry => entry.Id));
-            var names = new List<string> { Api.Config.Lang.Get("aegisclaims:staff-off") };
-            names.AddRange(territories.Select(entry => Api.Config.Lang.Get(
+            var names = new List<string> { Lang.Get("aegisclaims:staff-off") };
+            names.AddRange(territories.Select(entry => Lang.Get(
                 "aegisclaims:staff-nation", entry.Name)));
             var keyList = keys.ToArray();
             composer.AddDropDown(keyList, names.ToArray(),
@@ -243,7 +240,7 @@ public class GuiDialogClaims : GuiDialog
                 (value, _) => { claims.StaffNationId = value; requestViews(); },
                 ElementBounds.Fixed(0, dialogActionsTop, staffWidth, rowHeight));
         }
-        composer.AddSmallButton(Api.Config.Lang.Get("aegisclaims:close"),
+        composer.AddSmallButton(Lang.Get("aegisclaims:close"),
             () => TryClose(), ElementBounds.Fixed(dialogWidth - 100, dialogActionsTop, 100, rowHeight))
             .EndChildElements();
         // The previous composer is disposed before the new one replaces it.
@@ -272,7 +269,7 @@ public class GuiDialogClaims : GuiDialog
         var search = SingleComposer.GetTextInput("search");
         if (search != null)
         {
-            search.SetPlaceHolderText(Api.Config.Lang.Get("aegisclaims:search-towns"));
+            search.SetPlaceHolderText(Lang.Get("aegisclaims:search-towns"));
             // Writing the value fires onSearch, which ignores it while composing.
             search.SetValue(claims.UiSearch, true);
             if (searchFocused) SingleComposer.FocusElement(search.TabIndex);
@@ -310,7 +307,7 @@ public class GuiDialogClaims : GuiDialog
         if (overview is null)
         {
             addCellList(composer, "info", new List<(SavegameCellEntry, Action)>(),
-                Api.Config.Lang.Get("aegisclaims:loading"), 0, top, width, height, _ => { });
+                Lang.Get("aegisclaims:loading"), 0, top, width, height, _ => { });
             return;
         }
         var y = top;
@@ -321,43 +318,43 @@ public class GuiDialogClaims : GuiDialog
         var items = new List<ConfigItem>();
         if (overview.NationId.Length == 0)
         {
-            y += addHeader(composer, Api.Config.Lang.Get("aegisclaims:no-nation"), null, 0, y, width);
+            y += addHeader(composer, Lang.Get("aegisclaims:no-nation"), null, 0, y, width);
             if (overview.SettlementId.Length > 0)
             {
                 items.Add(infoTitle("section-settlement"));
                 items.Add(infoRow("label-settlement", overview.SettlementName));
                 if (overview.FoundingTier.Length > 0) items.Add(infoRow("label-founding",
-                    Api.Config.Lang.Get("aegisclaims:founding-needs", overview.FoundingTier)));
+                    Lang.Get("aegisclaims:founding-needs", overview.FoundingTier)));
                 // The founding details and the found and invite buttons only appear for a player
                 // allowed to found a nation.
                 if ((permissions & NationPermissions.Found) != 0)
                 {
                     if (overview.FoundingPopulationNeeded > 0) items.Add(infoRow("label-founding-population",
-                        Api.Config.Lang.Get("aegisclaims:founding-count",
+                        Lang.Get("aegisclaims:founding-count",
                             overview.FoundingPopulation, overview.FoundingPopulationNeeded)));
                     var backers = overview.Backers.Count == 0
-                        ? Api.Config.Lang.Get("aegisclaims:no-backers")
+                        ? Lang.Get("aegisclaims:no-backers")
                         : string.Join(", ", overview.Backers.Select(backer => backer.Name));
                     // When a settlement count is required, progress such as "1/3" is put in front
                     // of the backer names.
                     if (overview.FoundingSettlementsNeeded > 0) backers =
-                        Api.Config.Lang.Get("aegisclaims:founding-count",
+                        Lang.Get("aegisclaims:founding-count",
                             overview.Backers.Count, overview.FoundingSettlementsNeeded) + " - " + backers;
                     items.Add(infoRow("label-backers", backers));
                     addBlockers(items, ("found-nation", overview.FoundingBlocker));
-                    buttons.Add((Api.Config.Lang.Get("aegisclaims:found-nation"), () => openNationForm(overview, true),
+                    buttons.Add((Lang.Get("aegisclaims:found-nation"), () => openNationForm(overview, true),
                         free && overview.FoundingBlocker.Length == 0));
-                    buttons.Add((Api.Config.Lang.Get("aegisclaims:invite-settlement"),
+                    buttons.Add((Lang.Get("aegisclaims:invite-settlement"),
                         () => openSettlementInvite(overview.SettlementName), free));
                 }
                 foreach (var invite in overview.Invites) buttons.Add(
-                    (Api.Config.Lang.Get("aegisclaims:join-nation", invite.Name),
-                        () => confirmAction(Api.Config.Lang.Get(
+                    (Lang.Get("aegisclaims:join-nation", invite.Name),
+                        () => confirmAction(Lang.Get(
                             "aegisclaims:confirm-join-nation", overview.SettlementName, invite.Name),
                             new ClaimsUiAction { Op = ClaimsUiOp.AcceptNation, NationId = invite.Id }), free));
                 foreach (var founder in overview.BackingInvites) buttons.Add(
-                    (Api.Config.Lang.Get("aegisclaims:back-nation", founder.Name),
-                        () => confirmAction(Api.Config.Lang.Get(
+                    (Lang.Get("aegisclaims:back-nation", founder.Name),
+                        () => confirmAction(Lang.Get(
                             "aegisclaims:confirm-back-nation", overview.SettlementName, founder.Name),
                             new ClaimsUiAction { Op = ClaimsUiOp.BackNation, TownId = founder.Id }), free));
             }
@@ -365,7 +362,7 @@ public class GuiDialogClaims : GuiDialog
         else
         {
             y += addHeader(composer, overview.Staff ?
-                Api.Config.Lang.Get("aegisclaims:staff-header", overview.NationName) : overview.NationName,
+                Lang.Get("aegisclaims:staff-header", overview.NationName) : overview.NationName,
                 overview.NationColor, 0, y, width);
             items.Add(infoTitle("section-nation"));
             items.AddRange(new[] {
@@ -377,7 +374,7 @@ public class GuiDialogClaims : GuiDialog
             // Allowance and blockers are only shown to players who can act on them.
             if ((permissions & NationPermissions.Manage) != 0)
             {
-                items.Add(infoRow("label-claims", Api.Config.Lang.Get(
+                items.Add(infoRow("label-claims", Lang.Get(
                     "aegisclaims:claims-value", overview.NationChunks, overview.NationAllowance)));
                 addBlockers(items,
                     ("claim-chunk", overview.NationClaimBlocker),
@@ -386,7 +383,7 @@ public class GuiDialogClaims : GuiDialog
             items.Add(infoTitle("section-capital"));
             if (overview.Capital is null)
             {
-                items.Add(infoRow("label-name", Api.Config.Lang.Get("aegisclaims:no-capital")));
+                items.Add(infoRow("label-name", Lang.Get("aegisclaims:no-capital")));
             }
             else
             {
@@ -399,29 +396,29 @@ public class GuiDialogClaims : GuiDialog
                     items.Add(infoRow("label-spawn", overview.CapitalSpawn is null
                         ? "" : getSpawnPoint(overview.CapitalSpawn)));
                 }
-                addMapButton(Api.Config.Lang.Get("aegisclaims:show-capital"), overview.Capital);
+                addMapButton(Lang.Get("aegisclaims:show-capital"), overview.Capital);
             }
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:browse-towns"), () => { onTab(TabTowns); return true; }, true));
+            buttons.Add((Lang.Get("aegisclaims:browse-towns"), () => { onTab(TabTowns); return true; }, true));
             if ((permissions & NationPermissions.Manage) != 0)
             {
-                buttons.Add((Api.Config.Lang.Get("aegisclaims:invite-settlement"),
+                buttons.Add((Lang.Get("aegisclaims:invite-settlement"),
                     () => openSettlementInvite(overview.NationName), free));
-                buttons.Add((Api.Config.Lang.Get("aegisclaims:rename"),
+                buttons.Add((Lang.Get("aegisclaims:rename"),
                     () => openNationForm(overview, false), free));
-                buttons.Add((Api.Config.Lang.Get("aegisclaims:claim-chunk"), () =>
-                    confirmAction(Api.Config.Lang.Get("aegisclaims:confirm-claim-nation",
+                buttons.Add((Lang.Get("aegisclaims:claim-chunk"), () =>
+                    confirmAction(Lang.Get("aegisclaims:confirm-claim-nation",
                         getHereText(overview.Here), overview.NationName),
                         new ClaimsUiAction { Op = ClaimsUiOp.ClaimNation, NationId = overview.NationId }),
                     free && overview.NationClaimBlocker.Length == 0));
-                buttons.Add((Api.Config.Lang.Get("aegisclaims:unclaim-chunk"), () =>
-                    confirmAction(Api.Config.Lang.Get("aegisclaims:confirm-unclaim-nation",
+                buttons.Add((Lang.Get("aegisclaims:unclaim-chunk"), () =>
+                    confirmAction(Lang.Get("aegisclaims:confirm-unclaim-nation",
                         getHereText(overview.Here), overview.NationName),
                         new ClaimsUiAction { Op = ClaimsUiOp.UnclaimNation, NationId = overview.NationId }),
                     free && overview.NationUnclaimBlocker.Length == 0));
             }
             if ((permissions & NationPermissions.Describe) != 0) buttons.Add((
-                Api.Config.Lang.Get("aegisclaims:edit-description"),
-                () => openDescription(Api.Config.Lang.Get("aegisclaims:description-nation-title"),
+                Lang.Get("aegisclaims:edit-description"),
+                () => openDescription(Lang.Get("aegisclaims:description-nation-title"),
                     overview.Description, ClaimsUiOp.SetNationDescription,
                     text => claims.SendAction(new ClaimsUiAction
                     {
@@ -430,8 +427,8 @@ public class GuiDialogClaims : GuiDialog
                         Name = text,
                     })), free));
             if ((permissions & NationPermissions.Disband) != 0) buttons.Add((
-                Api.Config.Lang.Get("aegisclaims:disband-nation"),
-                () => confirmAction(Api.Config.Lang.Get(
+                Lang.Get("aegisclaims:disband-nation"),
+                () => confirmAction(Lang.Get(
                     "aegisclaims:confirm-disband-nation", overview.NationName),
                     new ClaimsUiAction { Op = ClaimsUiOp.DisbandNation, NationId = overview.NationId }),
                 free));
@@ -444,7 +441,7 @@ public class GuiDialogClaims : GuiDialog
         if (overview.Spawn is not null) items.Add(
             infoRow("label-next-spawn", getSpawnName(overview.Spawn)));
         items.Add(infoRow("label-location", getHereText(overview.Here)));
-        items.Add(infoRow("label-access", Api.Config.Lang.Get(
+        items.Add(infoRow("label-access", Lang.Get(
             "aegisclaims:access-" + access, overview.AccessName)));
         // The button height must be measured after every button is added, so the info list can end
         // exactly above them.
@@ -483,12 +480,12 @@ public class GuiDialogClaims : GuiDialog
 
     static ConfigItem infoTitle(string key) => new() {
         Type = EnumItemType.Title,
-        Key = Api.Config.Lang.Get("aegisclaims:" + key),
+        Key = Lang.Get("aegisclaims:" + key),
         Value = "",
     };
 
     static ConfigItem infoRow(string labelKey, string value) => new() {
-        Key = Api.Config.Lang.Get("aegisclaims:" + labelKey),
+        Key = Lang.Get("aegisclaims:" + labelKey),
         Value = value,
     };
 
@@ -500,7 +497,7 @@ public class GuiDialogClaims : GuiDialog
         if (present.Count == 0) return;
         items.Add(infoTitle("section-unavailable"));
         foreach (var (label, reason) in present)
-            items.Add(infoRow(label, Api.Config.Lang.Get("aegisclaims:reason-" + reason)));
+            items.Add(infoRow(label, Lang.Get("aegisclaims:reason-" + reason)));
     }
 
     void addInfoList(GuiComposer composer, List<ConfigItem> items,
@@ -538,25 +535,25 @@ public class GuiDialogClaims : GuiDialog
             composer.AddTextInput(
                 ElementBounds.Fixed(x, top, width, rowHeight), value => onSearch(value), CairoFont.TextInput(), "search");
             rowY += rowHeight + rowGap;
-            empty = Api.Config.Lang.Get("aegisclaims:no-matches");
+            empty = Lang.Get("aegisclaims:no-matches");
             foreach (var row in claims.Directory)
                 rows.Add(getRow("t:" + row.TownId, row.Name, getTownRowInfo(row), getTownMark(row)));
         }
         else if (tab == TabGroups)
         {
-            empty = Api.Config.Lang.Get("aegisclaims:no-groups");
+            empty = Lang.Get("aegisclaims:no-groups");
             // The Groups tab lists only plain groups. Prepared groups appear under My Towns
             // instead.
             foreach (var row in claims.Overview?.Groups.Where(row => !row.Prepared) ?? Enumerable.Empty<SettlementRow>())
                 rows.Add(getRow("g:" + row.GroupId, row.Name, getGroupRowInfo(row), null));
             if (claims.AllowGroups)
-                height -= addListButton(composer, Api.Config.Lang.Get("aegisclaims:new-group"),
+                height -= addListButton(composer, Lang.Get("aegisclaims:new-group"),
                     openNewGroup, x, top + height, width);
         }
         else
         {
             var overview = claims.Overview;
-            empty = Api.Config.Lang.Get("aegisclaims:no-towns");
+            empty = Lang.Get("aegisclaims:no-towns");
             foreach (var row in overview?.Towns ?? new List<SettlementRow>())
                 rows.Add(getRow("t:" + row.TownId, row.Name, getTownRowInfo(row), getTownMark(row)));
             foreach (var row in overview?.Groups.Where(row => row.Prepared) ?? Enumerable.Empty<SettlementRow>())
@@ -564,7 +561,7 @@ public class GuiDialogClaims : GuiDialog
             // The start-settlement button only appears once the overview has loaded and the player
             // has neither a town nor a prepared group.
             if (overview is not null && rows.Count == 0) height -=
-                addListButton(composer, Api.Config.Lang.Get("aegisclaims:start-settlement"),
+                addListButton(composer, Lang.Get("aegisclaims:start-settlement"),
                     openStartSettlement, x, top + height, width);
         }
         // The list height runs from below the search field to whatever is left above any list
@@ -606,19 +603,19 @@ public class GuiDialogClaims : GuiDialog
         compose();
     }
 
-    static string getTownRowInfo(SettlementRow row) => Api.Config.Lang.Get("aegisclaims:town-row",
+    static string getTownRowInfo(SettlementRow row) => Lang.Get("aegisclaims:town-row",
         row.Leader, row.Population, row.Acreage + 1, row.Tier);
 
     /// <summary>
     /// Towns the player has not joined get no corner mark.
     /// </summary>
     static string getTownMark(SettlementRow row) => row.Joined
-        ? Api.Config.Lang.Get(row.Role == SettlementRole.Leader ? "aegisclaims:mark-led" : "aegisclaims:mark-joined")
+        ? Lang.Get(row.Role == SettlementRole.Leader ? "aegisclaims:mark-led" : "aegisclaims:mark-joined")
         : null;
 
     static string getGroupRowInfo(SettlementRow row) => row.Prepared
-        ? Api.Config.Lang.Get("aegisclaims:group-row-settlement", row.Population)
-        : Api.Config.Lang.Get("aegisclaims:group-row-plain");
+        ? Lang.Get("aegisclaims:group-row-settlement", row.Population)
+        : Lang.Get("aegisclaims:group-row-plain");
 
     void composeDetail(GuiComposer composer, double x, double top,
         double width, double height, bool narrow)
@@ -629,7 +626,7 @@ public class GuiDialogClaims : GuiDialog
         var selected = detail is not null && isSelected(detail);
         // In narrow mode the first page needs a way back to the list. The members page has its own
         // back button.
-        if (narrow && detailPage == 0) buttons.Add((Api.Config.Lang.Get("aegisclaims:back"),
+        if (narrow && detailPage == 0) buttons.Add((Lang.Get("aegisclaims:back"),
             () => { showDetail = false; compose(); return true; }, true));
         if (!selected)
         {
@@ -637,7 +634,7 @@ public class GuiDialogClaims : GuiDialog
             // placed the same way.
             var removedButtonsHeight = getButtonsHeight(width);
             addCellList(composer, "detail", new List<(SavegameCellEntry, Action)>(),
-                Api.Config.Lang.Get(selection.Length == 0
+                Lang.Get(selection.Length == 0
                     ? "aegisclaims:select-entry" : "aegisclaims:unavailable"),
                 x, top, width, height - removedButtonsHeight, _ => { });
             addButtons(composer, x, top + height - removedButtonsHeight, width);
@@ -671,9 +668,9 @@ public class GuiDialogClaims : GuiDialog
         var manage = (permissions & SettlementPermissions.Manage) != 0;
         var lead = (permissions & SettlementPermissions.Lead) != 0;
         var free = claims.PendingAction == 0;
-        buttons.Add((Api.Config.Lang.Get("aegisclaims:back"),
+        buttons.Add((Lang.Get("aegisclaims:back"),
             () => { detailPage = 0; selectedMember = ""; compose(); return true; }, true));
-        if (manage) buttons.Add((Api.Config.Lang.Get("aegisclaims:invite"),
+        if (manage) buttons.Add((Lang.Get("aegisclaims:invite"),
             () => openInvite(detail), free));
         // No member buttons are shown if the chosen member is no longer on the roster.
         var member = detail.Members.FirstOrDefault(entry => entry.Uid == selectedMember);
@@ -682,20 +679,20 @@ public class GuiDialogClaims : GuiDialog
             // Only the leader promotes or demotes. Officers can remove members but not other
             // officers, and the leader cannot be removed here.
             if (lead && member.Role == SettlementRole.Member) buttons.Add(
-                (Api.Config.Lang.Get("aegisclaims:make-officer"), () => send(ClaimsUiOp.GrantOfficer,
+                (Lang.Get("aegisclaims:make-officer"), () => send(ClaimsUiOp.GrantOfficer,
                     detail, member.Uid), free));
             if (lead && member.Role == SettlementRole.Officer) buttons.Add(
-                (Api.Config.Lang.Get("aegisclaims:revoke-officer"), () => send(ClaimsUiOp.RevokeOfficer,
+                (Lang.Get("aegisclaims:revoke-officer"), () => send(ClaimsUiOp.RevokeOfficer,
                     detail, member.Uid), free));
             if ((member.Role == SettlementRole.Member && manage) ||
                 (member.Role == SettlementRole.Officer && lead)) buttons.Add(
-                (Api.Config.Lang.Get("aegisclaims:remove"),
-                () => confirm(Api.Config.Lang.Get("aegisclaims:confirm-remove", member.Name, detail.Name),
+                (Lang.Get("aegisclaims:remove"),
+                () => confirm(Lang.Get("aegisclaims:confirm-remove", member.Name, detail.Name),
                     ClaimsUiOp.Remove, detail, member.Uid), free));
             // The leader role can only go to an eligible member, and the confirmation names the
             // member role the current leader drops to.
             if (lead && member.Role != SettlementRole.Leader && member.Eligible) buttons.Add(
-                (Api.Config.Lang.Get("aegisclaims:make-leader"), () => confirm(Api.Config.Lang.Get(
+                (Lang.Get("aegisclaims:make-leader"), () => confirm(Lang.Get(
                     "aegisclaims:confirm-transfer", member.Name, detail.Name, getRoleName(SettlementRole.Member, town)),
                     ClaimsUiOp.Transfer, detail, member.Uid), free));
         }
@@ -703,8 +700,8 @@ public class GuiDialogClaims : GuiDialog
         foreach (var entry in detail.Members)
         {
             var info = getRoleName(entry.Role, town);
-            if (entry.Online) info += ", " + Api.Config.Lang.Get("aegisclaims:online");
-            if (!entry.Eligible) info += ", " + Api.Config.Lang.Get("aegisclaims:not-eligible");
+            if (entry.Online) info += ", " + Lang.Get("aegisclaims:online");
+            if (!entry.Eligible) info += ", " + Lang.Get("aegisclaims:not-eligible");
             var cell = new SavegameCellEntry {
                 Title = entry.Name, DetailText = info,
                 Selected = entry.Uid == selectedMember,
@@ -728,12 +725,12 @@ public class GuiDialogClaims : GuiDialog
     {
         var permissions = detail.Permissions;
         var items = new List<ConfigItem> { infoTitle(town ? "section-settlement" : "section-group") };
-        if (!town) items.Add(infoRow("label-type", Api.Config.Lang.Get(detail.Prepared
+        if (!town) items.Add(infoRow("label-type", Lang.Get(detail.Prepared
             ? "aegisclaims:group-settlement" : "aegisclaims:group-plain")));
         if (!town && detail.NationName.Length > 0)
             items.Add(infoRow("label-nation", detail.NationName));
         items.Add(infoRow("label-founder", detail.Founder.Length > 0
-            ? detail.Founder : Api.Config.Lang.Get("aegisclaims:founder-unknown")));
+            ? detail.Founder : Lang.Get("aegisclaims:founder-unknown")));
         items.Add(infoRow("label-leader", detail.Leader));
         if (detail.Description.Length > 0) items.Add(infoRow("label-description", detail.Description));
         if (town)
@@ -741,7 +738,7 @@ public class GuiDialogClaims : GuiDialog
             items.Add(infoRow("label-rank", detail.Tier));
             items.Add(infoRow("label-population", detail.Population.ToString()));
             if (detail.NextTier.Length > 0) items.Add(infoRow("label-next-rank",
-                Api.Config.Lang.Get("aegisclaims:next-rank-value", detail.NextTier, detail.NextTierMembers)));
+                Lang.Get("aegisclaims:next-rank-value", detail.NextTier, detail.NextTierMembers)));
         }
         items.Add(infoRow("label-role", getRoleName(detail.ViewerRole, town)));
         if (town)
@@ -750,9 +747,9 @@ public class GuiDialogClaims : GuiDialog
             var bastionCount = detail.Bastion is not null ? 1 : 0;
             items.Add(infoTitle("section-land"));
             if (claims.Rules.UseBastions) items.Add(infoRow("label-land",
-                Api.Config.Lang.Get("aegisclaims:land-value", bastionCount,
+                Lang.Get("aegisclaims:land-value", bastionCount,
                     Math.Max(0, detail.Used - bastionCount))));
-            items.Add(infoRow("label-claims", Api.Config.Lang.Get(
+            items.Add(infoRow("label-claims", Lang.Get(
                 "aegisclaims:claims-value", detail.Used, detail.Allowance)));
             if (detail.Spawn is not null) items.Add(
                 infoRow("label-town-spawn", getSpawnPoint(detail.Spawn)));
@@ -764,13 +761,13 @@ public class GuiDialogClaims : GuiDialog
             var remaining = detail.MinMembers - detail.Population;
             items.Add(infoTitle("section-founding"));
             items.Add(infoRow("label-eligible", remaining > 0
-                ? Api.Config.Lang.Get("aegisclaims:eligible-needed", detail.Population, detail.MinMembers, remaining)
-                : Api.Config.Lang.Get("aegisclaims:eligible-value", detail.Population, detail.MinMembers)));
+                ? Lang.Get("aegisclaims:eligible-needed", detail.Population, detail.MinMembers, remaining)
+                : Lang.Get("aegisclaims:eligible-value", detail.Population, detail.MinMembers)));
             items.Add(infoRow("label-founds-as", detail.Tier));
             // A per-member rate of zero shows the allowance as coming from playtime.
             items.Add(infoRow("label-allowance", detail.ClaimsPerMember > 0
-                ? Api.Config.Lang.Get("aegisclaims:allowance-value", detail.Allowance, detail.ClaimsPerMember)
-                : Api.Config.Lang.Get("aegisclaims:allowance-playtime", detail.Allowance)));
+                ? Lang.Get("aegisclaims:allowance-value", detail.Allowance, detail.ClaimsPerMember)
+                : Lang.Get("aegisclaims:allowance-playtime", detail.Allowance)));
         }
         // The current location is only shown to players who could claim or found here.
         if ((permissions & (SettlementPermissions.Manage | SettlementPermissions.Found)) != 0)
@@ -787,12 +784,12 @@ public class GuiDialogClaims : GuiDialog
             items.Add(infoTitle("section-protection"));
             // the bastion rule is only stated where bastions are on
             if (claims.Rules.UseBastions) items.Add(
-                infoRow("label-bastion", Api.Config.Lang.Get("aegisclaims:bastion-rule")));
-            var outsider = Api.Config.Lang.Get(
+                infoRow("label-bastion", Lang.Get("aegisclaims:bastion-rule")));
+            var outsider = Lang.Get(
                 "aegisclaims:acreage-build-" + detail.OutsiderBuilding.ToString().ToLowerInvariant());
             items.Add(infoRow(claims.Rules.UseBastions ? "label-acreage" : "label-land",
-                Api.Config.Lang.Get("aegisclaims:acreage-rule",
-                outsider, Api.Config.Lang.Get(detail.ProtectTownUse
+                Lang.Get("aegisclaims:acreage-rule",
+                outsider, Lang.Get(detail.ProtectTownUse
                     ? "aegisclaims:acreage-use-protected" : "aegisclaims:acreage-use-open"))));
         }
         return items;
@@ -804,40 +801,40 @@ public class GuiDialogClaims : GuiDialog
         var permissions = detail.Permissions;
         var free = claims.PendingAction == 0;
         // The map button is added first, so it leads the row of buttons.
-        if (detail.Bastion is not null) addMapButton(Api.Config.Lang.Get("aegisclaims:show-map"), detail.Bastion);
+        if (detail.Bastion is not null) addMapButton(Lang.Get("aegisclaims:show-map"), detail.Bastion);
         if ((permissions & SettlementPermissions.Chat) != 0) buttons.Add(
-            (Api.Config.Lang.Get(town ? "aegisclaims:open-town-chat" : "aegisclaims:open-group-chat"),
+            (Lang.Get(town ? "aegisclaims:open-town-chat" : "aegisclaims:open-group-chat"),
             () => send(ClaimsUiOp.OpenChat, detail), free));
         // the roster lives on its own page so the members list can fill the panel
         // instead of being squeezed under every other setting the detail page holds
-        buttons.Add((Api.Config.Lang.Get("aegisclaims:members-button", detail.Members.Count),
+        buttons.Add((Lang.Get("aegisclaims:members-button", detail.Members.Count),
             () => { detailPage = 1; detailScroll = 0; compose(); return true; }, true));
         if ((permissions & SettlementPermissions.Prepare) != 0) buttons.Add(
-            (Api.Config.Lang.Get("aegisclaims:prepare"),
+            (Lang.Get("aegisclaims:prepare"),
             () => send(ClaimsUiOp.PrepareGroup, detail), free));
         if ((permissions & SettlementPermissions.Found) != 0) buttons.Add(
-            (Api.Config.Lang.Get("aegisclaims:found-town"),
+            (Lang.Get("aegisclaims:found-town"),
             () => openFound(detail), free && detail.FoundBlocker.Length == 0));
         if (town && (permissions & SettlementPermissions.Manage) != 0)
         {
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:rename"), () => openRename(detail), free));
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:claim-chunk"), () => confirm(Api.Config.Lang.Get(
+            buttons.Add((Lang.Get("aegisclaims:rename"), () => openRename(detail), free));
+            buttons.Add((Lang.Get("aegisclaims:claim-chunk"), () => confirm(Lang.Get(
                 "aegisclaims:confirm-claim", getHereText(detail.Here),
                 Math.Max(0, detail.Allowance - detail.Used - 1)), ClaimsUiOp.Claim, detail), free
                 && detail.ClaimBlocker.Length == 0));
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:unclaim-chunk"), () => confirm(Api.Config.Lang.Get(
+            buttons.Add((Lang.Get("aegisclaims:unclaim-chunk"), () => confirm(Lang.Get(
                 "aegisclaims:confirm-unclaim", getHereText(detail.Here)),
                 ClaimsUiOp.Unclaim, detail), free && detail.UnclaimBlocker.Length == 0));
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:set-spawn"),
+            buttons.Add((Lang.Get("aegisclaims:set-spawn"),
                 () => send(ClaimsUiOp.SetSpawn, detail), free && detail.SpawnBlocker.Length == 0));
             // only a custom spawn can be reset
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:reset-spawn"),
+            buttons.Add((Lang.Get("aegisclaims:reset-spawn"),
                 () => send(ClaimsUiOp.ResetSpawn, detail), free && detail.Spawn?.Custom == true));
         }
         if (town && (permissions & SettlementPermissions.Lead) != 0)
         {
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:edit-description"), () => openDescription(
-                Api.Config.Lang.Get("aegisclaims:description-title"), detail.Description,
+            buttons.Add((Lang.Get("aegisclaims:edit-description"), () => openDescription(
+                Lang.Get("aegisclaims:description-title"), detail.Description,
                 ClaimsUiOp.SetDescription,
                 text => claims.SendAction(new ClaimsUiAction {
                     Op = ClaimsUiOp.SetDescription,
@@ -847,16 +844,16 @@ public class GuiDialogClaims : GuiDialog
             // where bastions are on, the confirmation names the chunks that would be released
             var refund = Math.Max(0, detail.Used - 1);
             var dissolve = claims.Rules.UseBastions
-                ? Api.Config.Lang.Get("aegisclaims:confirm-dissolve", detail.Name, refund)
-                : Api.Config.Lang.Get("aegisclaims:confirm-dissolve-plain", detail.Name);
-            buttons.Add((Api.Config.Lang.Get("aegisclaims:dissolve"), () => confirm(dissolve,
+                ? Lang.Get("aegisclaims:confirm-dissolve", detail.Name, refund)
+                : Lang.Get("aegisclaims:confirm-dissolve-plain", detail.Name);
+            buttons.Add((Lang.Get("aegisclaims:dissolve"), () => confirm(dissolve,
                 ClaimsUiOp.Dissolve, detail), free));
         }
         if ((permissions & SettlementPermissions.Cancel) != 0) buttons.Add(
-            (Api.Config.Lang.Get("aegisclaims:cancel-group"), () => confirm(Api.Config.Lang.Get(
+            (Lang.Get("aegisclaims:cancel-group"), () => confirm(Lang.Get(
                 "aegisclaims:confirm-cancel", detail.Name), ClaimsUiOp.CancelGroup, detail), free));
         if ((permissions & SettlementPermissions.Leave) != 0) buttons.Add(
-            (Api.Config.Lang.Get("aegisclaims:leave"), () => confirm(Api.Config.Lang.Get(
+            (Lang.Get("aegisclaims:leave"), () => confirm(Lang.Get(
                 town ? "aegisclaims:confirm-leave-town" : "aegisclaims:confirm-leave-group",
                 detail.Name), ClaimsUiOp.Leave, detail), free));
     }
@@ -867,7 +864,7 @@ public class GuiDialogClaims : GuiDialog
     {
         // The point is compared with the dimension the player stands in, not the main world.
         var here = point.Dimension == capi.World.Player.Entity.Pos.Dimension;
-        buttons.Add((here ? label : Api.Config.Lang.Get(
+        buttons.Add((here ? label : Lang.Get(
             "aegisclaims:other-dimension", getDimension(point.Dimension)),
             () => claims.ShowOnMap(point), here));
     }
@@ -1014,11 +1011,11 @@ public class GuiDialogClaims : GuiDialog
         // Only one name form is open at a time. A new one replaces the previous.
         form?.TryClose();
         var op = found ? ClaimsUiOp.FoundNation : ClaimsUiOp.RenameNation;
-        form = new GuiDialogClaimsForm(capi, claims, Api.Config.Lang.Get(
+        form = new GuiDialogClaimsForm(capi, claims, Lang.Get(
             found ? "aegisclaims:found-nation-title" : "aegisclaims:rename-nation-title"),
             found ? overview.SettlementName : overview.NationName,
             found ? claims.GetMapColors(0)[0] : overview.NationColor, null,
-            Api.Config.Lang.Get(found ? "aegisclaims:found-button" : "aegisclaims:save"),
+            Lang.Get(found ? "aegisclaims:found-button" : "aegisclaims:save"),
             (name, color, _) => claims.SendAction(new ClaimsUiAction {
                 Op = op, TownId = found ? overview.SettlementId : "",
                 NationId = found ? "" : overview.NationId, Name = name, Color = color,
@@ -1030,9 +1027,9 @@ public class GuiDialogClaims : GuiDialog
     bool openFound(SettlementDetail detail)
     {
         form?.TryClose();
-        form = new GuiDialogClaimsForm(capi, claims, Api.Config.Lang.Get("aegisclaims:found-title"),
+        form = new GuiDialogClaimsForm(capi, claims, Lang.Get("aegisclaims:found-title"),
             detail.Name, claims.GetMapColors(0)[0], detail.Here,
-            Api.Config.Lang.Get("aegisclaims:found-button"),
+            Lang.Get("aegisclaims:found-button"),
             (name, color, here) => claims.SendAction(new ClaimsUiAction {
                 Op = ClaimsUiOp.FoundTown, GroupId = detail.GroupId,
                 Name = name, Color = color, Here = here,
@@ -1045,8 +1042,8 @@ public class GuiDialogClaims : GuiDialog
     {
         form?.TryClose();
         form = new GuiDialogClaimsForm(capi, claims,
-            Api.Config.Lang.Get("aegisclaims:start-settlement-title"), "", 0, null,
-            Api.Config.Lang.Get("aegisclaims:start-button"),
+            Lang.Get("aegisclaims:start-settlement-title"), "", 0, null,
+            Lang.Get("aegisclaims:start-button"),
             (name, _, _) => claims.SendAction(new ClaimsUiAction {
                 Op = ClaimsUiOp.StartSettlement, Name = name,
             }), ClaimsUiOp.StartSettlement, 0, false);
@@ -1057,8 +1054,8 @@ public class GuiDialogClaims : GuiDialog
     bool openNewGroup()
     {
         form?.TryClose();
-        form = new GuiDialogClaimsForm(capi, claims, Api.Config.Lang.Get("aegisclaims:new-group-title"),
-            "", 0, null, Api.Config.Lang.Get("aegisclaims:create-button"),
+        form = new GuiDialogClaimsForm(capi, claims, Lang.Get("aegisclaims:new-group-title"),
+            "", 0, null, Lang.Get("aegisclaims:create-button"),
             (name, _, _) => claims.SendAction(new ClaimsUiAction {
                 Op = ClaimsUiOp.CreateGroup, Name = name,
             }), ClaimsUiOp.CreateGroup, 0, false);
@@ -1069,8 +1066,8 @@ public class GuiDialogClaims : GuiDialog
     bool openRename(SettlementDetail detail)
     {
         form?.TryClose();
-        form = new GuiDialogClaimsForm(capi, claims, Api.Config.Lang.Get("aegisclaims:rename-title"),
-            detail.Name, detail.Color, null, Api.Config.Lang.Get("aegisclaims:save"),
+        form = new GuiDialogClaimsForm(capi, claims, Lang.Get("aegisclaims:rename-title"),
+            detail.Name, detail.Color, null, Lang.Get("aegisclaims:save"),
             (name, color, _) => claims.SendAction(new ClaimsUiAction {
                 Op = ClaimsUiOp.Rename, TownId = detail.TownId, Name = name, Color = color,
             }), ClaimsUiOp.Rename, 0, true);
@@ -1105,39 +1102,39 @@ public class GuiDialogClaims : GuiDialog
     static string getHereText(ClaimsHere here)
     {
         var place = here.Kind switch {
-            ClaimsHereKind.Wilderness => Api.Config.Lang.Get("aegisclaims:wilderness"),
-            ClaimsHereKind.Capital => Api.Config.Lang.Get("aegisclaims:location-capital",
+            ClaimsHereKind.Wilderness => Lang.Get("aegisclaims:wilderness"),
+            ClaimsHereKind.Capital => Lang.Get("aegisclaims:location-capital",
                 here.NationName, here.Name),
-            ClaimsHereKind.Bastion => Api.Config.Lang.Get("aegisclaims:here-bastion",
+            ClaimsHereKind.Bastion => Lang.Get("aegisclaims:here-bastion",
                 here.NationName, here.Name),
-            ClaimsHereKind.Acreage => Api.Config.Lang.Get("aegisclaims:here-acreage",
+            ClaimsHereKind.Acreage => Lang.Get("aegisclaims:here-acreage",
                 here.NationName, here.Name),
-            ClaimsHereKind.Town => Api.Config.Lang.Get("aegisclaims:here-town", here.NationName, here.Name),
+            ClaimsHereKind.Town => Lang.Get("aegisclaims:here-town", here.NationName, here.Name),
             _ => here.NationName,
         };
         // Dimension 0 is the main world and gets no suffix.
-        return here.Dimension == 0 ? place : Api.Config.Lang.Get(
+        return here.Dimension == 0 ? place : Lang.Get(
             "aegisclaims:here-dimension", place, getDimension(here.Dimension));
     }
 
     static string getSpawnName(ClaimsSpawnInfo spawn) => spawn.Kind == ClaimsSpawnKind.Native
-        ? Api.Config.Lang.Get("aegisclaims:spawn-native")
+        ? Lang.Get("aegisclaims:spawn-native")
         : spawn.Name;
 
     string getSpawnPoint(ClaimsSpawnInfo spawn)
     {
         // A spawn that is not custom only reports its dimension.
-        if (!spawn.Custom) return Api.Config.Lang.Get("aegisclaims:spawn-default",
+        if (!spawn.Custom) return Lang.Get("aegisclaims:spawn-default",
             getDimension(spawn.Dimension));
         // horizontal coordinates are shown relative to the world's default spawn
         var origin = capi.World.DefaultSpawnPosition.AsBlockPos;
-        return Api.Config.Lang.Get("aegisclaims:spawn-custom",
+        return Lang.Get("aegisclaims:spawn-custom",
             spawn.X - origin.X, spawn.Y, spawn.Z - origin.Z, getDimension(spawn.Dimension));
     }
 
     static string getDimension(int dimension) => dimension == 0
-        ? Api.Config.Lang.Get("aegisclaims:dimension-main")
-        : Api.Config.Lang.Get("aegisclaims:dimension", dimension);
+        ? Lang.Get("aegisclaims:dimension-main")
+        : Lang.Get("aegisclaims:dimension", dimension);
 
     static string getRoleName(SettlementRole role, bool town)
     {
@@ -1147,6 +1144,6 @@ public class GuiDialogClaims : GuiDialog
             SettlementRole.Member => town ? "aegisclaims:role-citizen" : "aegisclaims:role-member",
             _ => "aegisclaims:role-none",
         };
-        return Api.Config.Lang.Get(key);
+        return Lang.Get(key);
     }
 }
