@@ -278,9 +278,9 @@ public class GuiDialogClaims : GuiDialog
         // in list order.
         for (var index = 0; index < buttons.Count; index++) SingleComposer.GetButton(
             "button-" + index).Enabled = buttons[index].Item3;
-        var bootstrapButton = SingleComposer.GetButton("list-button");
+        var listButton = SingleComposer.GetButton("list-button");
         // The list-bottom button is only disabled while another action is pending.
-        if (bootstrapButton != null) bootstrapButton.Enabled = claims.PendingAction == 0;
+        if (listButton != null) listButton.Enabled = claims.PendingAction == 0;
         composing = false;
     }
 
@@ -632,12 +632,12 @@ public class GuiDialogClaims : GuiDialog
         {
             // Here the only button can be the narrow-mode back button, so it is measured and
             // placed the same way.
-            var removedButtonsHeight = getButtonsHeight(width);
+            var buttonsHeight = getButtonsHeight(width);
             addCellList(composer, "detail", new List<(SavegameCellEntry, Action)>(),
                 Lang.Get(selection.Length == 0
                     ? "aegisclaims:select-entry" : "aegisclaims:unavailable"),
-                x, top, width, height - removedButtonsHeight, _ => { });
-            addButtons(composer, x, top + height - removedButtonsHeight, width);
+                x, top, width, height - buttonsHeight, _ => { });
+            addButtons(composer, x, top + height - buttonsHeight, width);
             return;
         }
         // A non-empty TownId marks a founded town. Anything else is a group.

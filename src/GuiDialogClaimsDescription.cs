@@ -45,8 +45,8 @@ public class GuiDialogClaimsDescription : GuiDialog
     }
     void compose(string description)
     {
-        var textArea = ElementBounds.Fixed(0, GuiStyle.TitleBarHeight + 5, width, 25);
-        var input = ElementBounds.Fixed(0, 0, width, 110).FixedUnder(textArea, 5);
+        var label = ElementBounds.Fixed(0, GuiStyle.TitleBarHeight + 5, width, 25);
+        var input = ElementBounds.Fixed(0, 0, width, 110).FixedUnder(label, 5);
         var status = ElementBounds.Fixed(0, 0, width, 40).FixedUnder(input, 5);
         var dialog = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
         dialog.BothSizing = ElementSizing.FitToChildren;
@@ -55,7 +55,7 @@ public class GuiDialogClaimsDescription : GuiDialog
             .AddShadedDialogBG(dialog, false, 5, 0.75f)
             .AddDialogTitleBar(title, () => TryClose())
             .BeginChildElements(dialog)
-            .AddStaticText(Lang.Get("aegisclaims:form-description"), CairoFont.WhiteSmallText(), textArea)
+            .AddStaticText(Lang.Get("aegisclaims:form-description"), CairoFont.WhiteSmallText(), label)
             .AddTextArea(input, _ => { }, CairoFont.TextInput(), "description")
             .AddDynamicText("", CairoFont.WhiteSmallText().WithColor(GuiStyle.ErrorTextColor), status, "error")
             .AddSmallButton(Lang.Get("aegisclaims:cancel"), () => TryClose(), ElementBounds.Fixed(0, 0, 100, 25).FixedUnder(status, 5))

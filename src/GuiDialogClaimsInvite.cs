@@ -53,9 +53,8 @@ public class GuiDialogClaimsInvite : GuiDialog
         var focused = SingleComposer?.GetTextInput("search")?.HasFocus == true;
         var dialog = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
         dialog.BothSizing = ElementSizing.FitToChildren;
-        // This local holds the top offset and hides the field; the title bar uses this.title.
-        var title = GuiStyle.TitleBarHeight + 5;
-        var list = ElementBounds.Fixed(0, title + 35, width - scrollbarWidth - 3, listHeight);
+        var top = GuiStyle.TitleBarHeight + 5;
+        var list = ElementBounds.Fixed(0, top + 35, width - scrollbarWidth - 3, listHeight);
         var inside = list.ForkContainingChild(3, 3, 3, 3);
         // The list is copied so that click indices point at the entries actually drawn, even if
         // Candidates changes before the next rebuild.
@@ -70,9 +69,9 @@ public class GuiDialogClaimsInvite : GuiDialog
         SingleComposer = capi.Gui
             .CreateCompo("aegisclaims-invite", ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.CenterMiddle))
             .AddShadedDialogBG(dialog, false, 5, 0.75f)
-            .AddDialogTitleBar(this.title, () => TryClose())
+            .AddDialogTitleBar(title, () => TryClose())
             .BeginChildElements(dialog)
-            .AddTextInput(ElementBounds.Fixed(0, title, width, 25), onSearch, CairoFont.TextInput(), "search")
+            .AddTextInput(ElementBounds.Fixed(0, top, width, 25), onSearch, CairoFont.TextInput(), "search")
             .AddInset(list, 3, 0.85f)
             .AddVerticalScrollbar(value =>
             {
@@ -93,10 +92,10 @@ public class GuiDialogClaimsInvite : GuiDialog
             .EndClip()
             .AddStaticText(entries.Count == 0 ? Lang.Get(settlements ? "aegisclaims:no-settlement-candidates" : "aegisclaims:no-candidates") : "",
                 CairoFont.WhiteSmallText().WithColor(GuiStyle.DialogDefaultTextColor),
-                ElementBounds.Fixed(8, title + 43, width - 40, 25), null)
+                ElementBounds.Fixed(8, top + 43, width - 40, 25), null)
             .AddDynamicText(status, CairoFont.WhiteSmallText(),
-                ElementBounds.Fixed(0, title + 45 + listHeight, width, 40), "status")
-            .AddSmallButton(Lang.Get("aegisclaims:close"), () => TryClose(), ElementBounds.Fixed(20 + width - 120, title + 90 + listHeight, 100, 25))
+                ElementBounds.Fixed(0, top + 45 + listHeight, width, 40), "status")
+            .AddSmallButton(Lang.Get("aegisclaims:close"), () => TryClose(), ElementBounds.Fixed(width - 100, top + 90 + listHeight, 100, 25))
             .EndChildElements()
             .Compose();
         var element = SingleComposer.GetCellList<SavegameCellEntry>("candidates");
