@@ -293,7 +293,7 @@ public abstract class ClaimMapLayer : MapLayer
         var totalWidth = letters.Sum(letter => letter.Width) + gap * (letters.Count - 1);
         // Takes the smaller of two scales: one fits 90% of the curve length, the other fits 90% of
         // the label's vertical span.
-        var scale = Math.Min(total * nationLabelFill / totalWidth, (label.Z2 - label.Z + 1) * nationCurveSamples * scaleZ * nationLabelFill / height);
+        var scale = Math.Min(total * nationLabelFill / totalWidth, (label.Z2 - label.Z + 1) * 32 * scaleZ * nationLabelFill / height);
         // Names smaller than 8 scaled pixels are not drawn.
         if (height * scale < GuiElement.scaled(8)) return null;
         var layout = new List<(int, double, double, double, double, double)>();

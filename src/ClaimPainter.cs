@@ -65,8 +65,8 @@ namespace AegisClaims
 
         public void StopStroke()
         {
-            previous = default((int, int)?);
-            tail = default((int, int)?);
+            previous = null;
+            tail = null;
         }
 
         public void Tick(GuiDialogWorldMap dialog, GuiElementMap map)
@@ -108,7 +108,7 @@ namespace AegisClaims
             }
 
             // While the button is held, live painting replaces any pending release chunk.
-            tail = default((int, int)?);
+            tail = null;
             paintChunk(getChunk(map, api.Input.MouseX, api.Input.MouseY));
         }
 
@@ -218,8 +218,8 @@ namespace AegisClaims
             var origin = previous.GetValueOrDefault(next);
             // The long casts keep the subtraction from overflowing at extreme coordinates. A jump
             // of more than 32 chunks on either axis is sent as a single point, not a long segment.
-            if (Math.Abs((long) next.Item1 - origin.Item1) > 32
-                || Math.Abs((long) next.Item2 - origin.Item2) > 32)
+            if (Math.Abs((long) next.Item1 - origin.Item1) > ClaimsSystem.MaxPaintStrokeLength
+                || Math.Abs((long) next.Item2 - origin.Item2) > ClaimsSystem.MaxPaintStrokeLength)
                 origin = next;
 
             network.SendPacket(new ClaimPaintRequest
@@ -262,13 +262,13 @@ namespace AegisClaims
             for (int x = (int) Math.Ceiling(view.X1 / 32); x <= Math.Floor(view.X2 / 32); x++)
             {
                 double lineLeft = map.Bounds.absX + (x * 32d - view.X1) * scaleX;
-                api.Render.RenderTexture(claimsSystem.WhiteTextureId, lineLeft, map.Bounds.absY, 1, map.Bounds.InnerHeight, 55, gridColor);
+                api.Render.RenderTexture(claimsSystem.WhiteTextureId, lineLeft, map.Bounds.absY, 1, map.Bounds.InnerHeight, ClaimMapLayer.PainterRenderZ, gridColor);
             }
 
             for (int z = (int) Math.Ceiling(view.Z1 / 32); z <= Math.Floor(view.Z2 / 32); z++)
             {
                 double lineTop = map.Bounds.absY + (z * 32d - view.Z1) * scaleZ;
-                api.Render.RenderTexture(claimsSystem.WhiteTextureId, map.Bounds.absX, lineTop, map.Bounds.InnerWidth, 1, 55, gridColor);
+                api.Render.RenderTexture(claimsSystem.WhiteTextureId, map.Bounds.absX, lineTop, map.Bounds.InnerWidth, 1, ClaimMapLayer.PainterRenderZ, gridColor);
             }
 
             if (!map.Bounds.PointInside(api.Input.MouseX, api.Input.MouseY))

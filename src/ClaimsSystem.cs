@@ -125,8 +125,8 @@ public class ClaimsSystem : ModSystem
         patchBreaking();
         startWindow(api);
         tutorial = new(api, this);
-        api.ModLoader.GetModSystem<ModSystemTutorial>().Tutorials[HotkeyCode] = tutorial;
-        api.RegisterLinkProtocol("aegisclaimstutorial", _ => tutorial.SkipCurrent());
+        api.ModLoader.GetModSystem<ModSystemTutorial>().Tutorials[ClaimsTutorial.Code] = tutorial;
+        api.RegisterLinkProtocol(ClaimsTutorial.LinkProtocol, _ => tutorial.SkipCurrent());
 
         api.Event.LevelFinalize += createTextures;
         api.Event.LeaveWorld += clear;
@@ -206,8 +206,8 @@ public class ClaimsSystem : ModSystem
     {
         // Index 4 is the player's own chunk. Example: ChunkX 10 and X 352 give 352 / 32 - 10 + 1 =
         // 2, the east column; the result is a bit position in the chunk masks.
-        var relativeX = pos.X / MaxPaintStrokeLength - location!.ChunkX + 1;
-        var relativeZ = pos.Z / MaxPaintStrokeLength - location.ChunkZ + 1;
+        var relativeX = pos.X / 32 - location!.ChunkX + 1;
+        var relativeZ = pos.Z / 32 - location.ChunkZ + 1;
         return relativeX is < 0 or > 2 || relativeZ is < 0 or > 2 ? -1 : relativeX + relativeZ * 3;
     }
 
@@ -467,7 +467,7 @@ public class ClaimsSystem : ModSystem
         // Label textures are dropped because territory names may have changed.
         clearMapLabels();
         Territories.Clear();
-        foreach (var settlement in catalog.Territories) Territories[(settlement.Kind, settlement.Id)] = settlement;
+        foreach (var territory in catalog.Territories) Territories[(territory.Kind, territory.Id)] = territory;
         ++Revision;
         Painter!.Invalidate();
         if (rulesChanged) tutorial!.Refresh();
@@ -543,7 +543,7 @@ public class ClaimsSystem : ModSystem
             whiteTexture = new(capi, capi.Gui.LoadCairoTexture(pixel, false), 1, 1);
         }
 
-        using var star = new ImageSurface(Format.Argb32, MaxPaintStrokeLength, MaxPaintStrokeLength);
+        using var star = new ImageSurface(Format.Argb32, 32, 32);
         using var starCtx = new Context(star);
         for (var i = 0; i < 10; ++i)
         {
@@ -561,7 +561,7 @@ public class ClaimsSystem : ModSystem
         starCtx.SetSourceRGBA(0, 0, 0, 1);
         starCtx.LineWidth = 2;
         starCtx.Stroke();
-        capitalTexture = new(capi, capi.Gui.LoadCairoTexture(star, false), MaxPaintStrokeLength, MaxPaintStrokeLength);
+        capitalTexture = new(capi, capi.Gui.LoadCairoTexture(star, false), 32, 32);
     }
 
     public LoadedTexture? GetCapitalLabel(string nationId) => GetMapLabel(ClaimKind.Capital, nationId);
@@ -666,7 +666,7 @@ public class ClaimsSystem : ModSystem
         clear();
     }
 
-    // MARK: - Registry window
+    // MARK: - Claims window
 
     private const string summaryKey = "aegisclaims-summary";
     private const double summaryHeight = 66;

@@ -42,7 +42,7 @@ public class ClaimsTutorial(ICoreClientAPI api, ClaimsSystem claims) : TutorialB
         ClaimsRules rules = claims.Rules;
         ITreeAttribute world = capi.World.Config;
         List<TutorialStepBase> added = [
-            TutorialStepBase.Press(capi, "open", claims.UseNations ? "aegisclaims:tutorial-open-nation" : "aegisclaims:tutorial-open", Code),
+            TutorialStepBase.Press(capi, "open", claims.UseNations ? "aegisclaims:tutorial-open-nation" : "aegisclaims:tutorial-open", ClaimsSystem.HotkeyCode),
             action("settlements", "tutorial-settlements",
                 () => claims.IsShowingTab(GuiDialogClaims.TabTowns),
                 text(claims.UseNations ? "tutorial-scope-nation" : "tutorial-scope-server"),

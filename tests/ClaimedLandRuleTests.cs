@@ -165,7 +165,7 @@ public class ClaimedLandRuleTests
         });
         game.Config["allowMap"] = false;
         var tutorials = game.Client.Loader.GetModSystem<ModSystemTutorial>();
-        tutorials.StartTutorial(ClaimsSystem.HotkeyCode);
+        tutorials.StartTutorial(ClaimsTutorial.Code);
         Assert.Equal(["open", "settlements", "finish"], tutorials.Active.Steps.Select(step => step.code));
         var finish = string.Concat(tutorials.Active.Steps[2].GetText(null).Select(part => part.DisplayText));
         Assert.Equal("3. That is all. Building in the wilderness is not allowed. Close the tutorial", finish);
@@ -176,11 +176,11 @@ public class ClaimedLandRuleTests
     {
         using var game = TestWorld.Start();
         var tutorials = game.Client.Loader.GetModSystem<ModSystemTutorial>();
-        tutorials.StartTutorial(ClaimsSystem.HotkeyCode);
+        tutorials.StartTutorial(ClaimsTutorial.Code);
         game.PressKey(GlKeys.L);
         game.ClickTab("Towns");
         game.Tick(200);
-        tutorials.StartTutorial(ClaimsSystem.HotkeyCode);
+        tutorials.StartTutorial(ClaimsTutorial.Code);
         Assert.Equal(2, tutorials.Active.Steps.Count(step => step.Complete));
         game.ClaimsServer().Catalog.AllowGroups = false;
         game.ClaimsServer().SendCatalog(game.ServerPlayer);

@@ -80,7 +80,7 @@ public class ClaimedLandTests
             server.Overview.Groups[0].Prepared = true;
         });
         var tutorials = game.Client.Loader.GetModSystem<ModSystemTutorial>();
-        tutorials.StartTutorial(ClaimsSystem.HotkeyCode);
+        tutorials.StartTutorial(ClaimsTutorial.Code);
         var steps = tutorials.Active.Steps;
         Assert.Equal(["open", "settlements", "map", "groups", "start", "recruit", "found", "claim", "finish"], steps.Select(step => step.code));
         game.PressKey(GlKeys.L);

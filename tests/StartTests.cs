@@ -30,7 +30,7 @@ public class StartTests
         var claims = game.Client.Loader.GetModSystem<ClaimsSystem>();
         Assert.NotNull(claims.Painter);
         Assert.Equal(GlKeys.L, game.Client.Input.HotKeys[ClaimsSystem.HotkeyCode].Key);
-        Assert.IsType<ClaimsTutorial>(game.Client.Loader.GetModSystem<ModSystemTutorial>().Tutorials[ClaimsSystem.HotkeyCode]);
+        Assert.IsType<ClaimsTutorial>(game.Client.Loader.GetModSystem<ModSystemTutorial>().Tutorials[ClaimsTutorial.Code]);
         Assert.True(game.Client.LinkProtocols.ContainsKey(ClaimsTutorial.LinkProtocol));
         Assert.False(game.Chat(" /ClaimsUI "));
         game.Join();
